@@ -1,0 +1,31 @@
+using Torrerix.Core.Streams;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace WelbeRen.Delphi
+{
+  public class Const : ItemInClass
+  {
+    protected FieldInfo mInfo;
+    public Const(Writer aOut, Class aClass, FieldInfo aField)
+      : base(aOut, aClass)
+    {
+      mInfo = aField;
+    }
+
+    protected override void WritePublic()
+    {
+      // String constants are wrapped in single quotes. A value containing a quote is written
+      // unchanged.
+      var xValue = mInfo.GetRawConstantValue().ToString();
+      if (mInfo.FieldType == typeof(string))
+      {
+        xValue = "'" + xValue + "'";
+      }
+      mOut *= "    const "
+       + Keyword.ToDelphi(mInfo.Name)
+       + ": " + Class.ToDelphi(mInfo.FieldType, true)
+       + " = " + xValue + ";";
+    }
+  }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+
+namespace WelbeRen
+{
+  public class Helper
+  {
+    // ========================================================================
+    public static void ShowEditForm(string projPath, string title)
+    {
+      // Shows the editor modally; the call blocks until it closes.
+      var frm = new EditForm(projPath) { Text = title };
+      frm.ShowDialog();
+    }
+  }
+}
