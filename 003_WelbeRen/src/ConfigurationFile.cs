@@ -28,6 +28,8 @@ namespace WelbeRen
       public string Name { get { return mName; } }
       protected string mLocator;
       public string Locator { get { return mLocator; } }
+      // Set from the locator's prefix: under Mono, mscorlib's Assembly.GlobalAssemblyCache is false.
+      public bool IsGAC { get; private set; }
       protected ConfigurationFile mConfig;
       public readonly ObservableCollection<string> Types = new ObservableCollection<string>();
       protected bool mGenerateAllTypes;
@@ -38,7 +40,7 @@ namespace WelbeRen
         // GAC assemblies are identified by full name, others by file path, matching the "GAC:" and
         // "USER:" prefixes Save writes.
         string loc = aAsm.GlobalAssemblyCache ? aAsm.FullName : aAsm.Location;
-        Init(aConfig, aAsm, loc);
+        Init(aConfig, aAsm, loc, aAsm.GlobalAssemblyCache);
       }
 
       /// <summary>
@@ -72,7 +74,7 @@ namespace WelbeRen
           }
           xLocator = xAsm.Location; // Convert from relative to absolute
         }
-        Init(aConfig, xAsm, xLocator);
+        Init(aConfig, xAsm, xLocator, xIsGAC);
       }
 
       /// <summary>
@@ -109,12 +111,13 @@ namespace WelbeRen
         return xResult;
       }
 
-      private void Init(ConfigurationFile aConfig, Assembly aAsm, string aLocator)
+      private void Init(ConfigurationFile aConfig, Assembly aAsm, string aLocator, bool aIsGAC)
       {
+        IsGAC = aIsGAC;
         mConfig = aConfig;
         mAssembly = aAsm;
         mLocator = aLocator;
-        if (Assembly.GlobalAssemblyCache)
+        if (IsGAC)
         {
           // A GAC locator is a full display name, so the simple name is the part before the first
           // comma.
@@ -371,7 +374,7 @@ namespace WelbeRen
 
         foreach (var xAsm in Assemblies)
         {
-          if (xAsm.Assembly.GlobalAssemblyCache)
+          if (xAsm.IsGAC)
           {
             xWriter.WriteLine("GAC:" + xAsm.Locator);
           }
@@ -429,6 +432,19 @@ namespace WelbeRen
         throw new Exception("Assembly not found: " + xFileName);
       }
       return Assembly.LoadFrom(xFileName);
+    }
+
+    /// <summary>
+    /// Writes a new version 4 project file that holds the always-included assemblies.
+    /// </summary>
+    public static void CreateProject(string aPathName)
+    {
+      var xConfig = new ConfigurationFile(aPathName, false);
+      foreach (var xAsm in xConfig.AlwaysIncludedAsms)
+      {
+        xConfig.AddGacAsm(xAsm.FullName);
+      }
+      xConfig.Save();
     }
 
     public AsmRef AddAsm(Assembly aAsm)

@@ -54,7 +54,7 @@ namespace WelbeRen
     // ========================================================================
     public static string MethodParamDecl( string aName, int aIndex, Type aType )
     {
-      return GetParamName(aName, aIndex) + ": " + DelphiType.AsString(aType);
+      return GetParamName(aName, aIndex) + ": " + Delphi.Class.ToDelphi(aType);
     }
 
     // ========================================================================
@@ -111,7 +111,7 @@ namespace WelbeRen
         lName = "SetMethod";   // there's a keyword SET, that's the reason
       else if ("Create".Equals(lName, StringComparison.InvariantCultureIgnoreCase))
         lName = "Create1";   // evita repetida: Create e CREATE
-      return Global.GetDelphiName(lName);
+      return Delphi.Keyword.ToDelphi(lName);
     }
 
     // ========================================================================
@@ -126,7 +126,7 @@ namespace WelbeRen
 
       aWriter.Write(MethodParamsDecl("", Params));
       if (mReturnType != typeof(void))
-        aWriter.Write(": " + DelphiType.AsString(mReturnType));
+        aWriter.Write(": " + Delphi.Class.ToDelphi(mReturnType));
       aWriter.WriteLine(";");
     }
 

@@ -65,16 +65,15 @@ namespace WelbeRen
       LogOpen();
       Log( "Starting Generation @ " + DateTime.Now.ToString( "U" ) );
       Log();
-      GeneratorMaster lMaster;
       try
       {
-        lMaster = new GeneratorMaster(new ConfigurationFile( mProject ), Path.GetDirectoryName( mProject ));
-
-        // OnMessage is static, so the handler must be removed after Generate or later forms would
-        // keep receiving messages; if Generate throws, it stays attached.
-        GeneratorBase.OnMessage += new GeneratorBase.MessageEventHandler(xGenerator_OnMessage);
-        lMaster.Generate();
-        GeneratorBase.OnMessage -= new GeneratorBase.MessageEventHandler(xGenerator_OnMessage);
+        // The run's messages come from this master's OnMessage; disposing it frees the single
+        // generator slot for the next run.
+        using (var lMaster = new GeneratorMaster(new ConfigurationFile( mProject, true ), Path.GetDirectoryName( mProject )))
+        {
+          lMaster.OnMessage += xGenerator_OnMessage;
+          lMaster.Generate();
+        }
       }
       finally
       {

@@ -105,8 +105,8 @@ public sealed class TypeGenerator : GeneratorBase
     }
   }
 
-  private List<EventGenerator> mEvents = new List<EventGenerator>();
-  public List<EventGenerator> Events
+  private List<EventGen> mEvents = new List<EventGen>();
+  public List<EventGen> Events
   {
     get { return mEvents; }
   }
@@ -115,7 +115,7 @@ public sealed class TypeGenerator : GeneratorBase
   {
     foreach (var x in mType.GetEvents())
     {
-      var e = new EventGenerator(x);
+      var e = new EventGen(x);
       Events.Add(e);
       if (e.SkipReason != null)
         DoMessage("    Event: " + x.Name + ", skipping, " + e.SkipReason);
@@ -151,7 +151,7 @@ public sealed class TypeGenerator : GeneratorBase
   public TypeGenerator(Type aType)
   {
     mType = aType;
-    mDelphiTypeName = DelphiType.GetClassName(mType);
+    mDelphiTypeName = Delphi.Class.ToDelphi(mType);
     DoMessage("");
     DoMessage("  Type: " + aType.Name);
     LoadProps();
@@ -188,7 +188,7 @@ public sealed class TypeGenerator : GeneratorBase
       if (xMethod is MethodInfo)
       {
         xMethodName = xMethod.Name;
-        xKeyBuilder.Append(xMethodName+":"+DelphiType.AsString(((MethodInfo)xMethod).ReturnType));
+        xKeyBuilder.Append(xMethodName+":"+Delphi.Class.ToDelphi(((MethodInfo)xMethod).ReturnType));
       }
       else
       {
@@ -199,7 +199,7 @@ public sealed class TypeGenerator : GeneratorBase
         xKeyBuilder.Append(xMethodName + ":ctor");
       }
       foreach (var x in xMethod.GetParameters())
-        xKeyBuilder.Append(":" + DelphiType.AsString(x.ParameterType));
+        xKeyBuilder.Append(":" + Delphi.Class.ToDelphi(x.ParameterType));
       string xKey = xKeyBuilder.ToString();
       Dictionary<string, CTMethodInfo> xMethodList;
       if (!Methods.TryGetValue(xKey, out xMethodList))
@@ -425,7 +425,7 @@ public sealed class TypeGenerator : GeneratorBase
       foreach (var xProps in Props.NonSkipped())
       {
         var xItem = xProps.PropInfo;
-        var xDelphiName = Global.GetDelphiName(xProps.Name);
+        var xDelphiName = Delphi.Keyword.ToDelphi(xProps.Name);
         MethodInfo xGet = xItem.GetGetMethod();
         MethodInfo xSet = xItem.GetSetMethod();
         if ((xItem.CanRead) && (xGet != null) && xGet.IsPublic)
@@ -436,7 +436,7 @@ public sealed class TypeGenerator : GeneratorBase
             aOutput.Write("class ");
           aOutput.Write("function {0}Read",xDelphiName);
           aOutput.Write(DelphiMethod.MethodParamsDecl("    ", xParams));
-          aOutput.Write(": {0};", DelphiType.AsString(xItem.PropertyType));
+          aOutput.Write(": {0};", Delphi.Class.ToDelphi(xItem.PropertyType));
           if (xGet.IsStatic)
             aOutput.Write(" static;");
           aOutput.WriteLine();
@@ -463,7 +463,7 @@ public sealed class TypeGenerator : GeneratorBase
         if (xField.IsStatic)
           aOutput.Write("class ");
         aOutput.Write("function {0}Read", xName);
-        aOutput.Write(": {0};", DelphiType.AsString(xField.FieldType));
+        aOutput.Write(": {0};", Delphi.Class.ToDelphi(xField.FieldType));
         if (xField.IsStatic)
           aOutput.Write(" static;");
         aOutput.WriteLine();
@@ -513,7 +513,7 @@ public sealed class TypeGenerator : GeneratorBase
             if (xMethodInfo.ReturnType != typeof(void))
             {
               aOutput.Write(": ");
-              aOutput.Write(DelphiType.AsString(xMethodInfo.ReturnType));
+              aOutput.Write(Delphi.Class.ToDelphi(xMethodInfo.ReturnType));
             }
             aOutput.Write(";");
             // These names are declared on the Delphi base object as well, so the wrappers are
@@ -543,7 +543,7 @@ public sealed class TypeGenerator : GeneratorBase
       aOutput.WriteLine();
 
       if (mType.IsArray)
-        aOutput.WriteLine("    property Items[const aindex: Integer]: " + DelphiType.AsString(mType.GetElementType()) + " read Get write SetMethod; default;");
+        aOutput.WriteLine("    property Items[const aindex: Integer]: " + Delphi.Class.ToDelphi(mType.GetElementType()) + " read Get write SetMethod; default;");
 
       foreach (var xEvent in Events.Where(q => q.SkipReason == null))
         aOutput.WriteLine("    property " + xEvent.DelphiName + ": "+ mDelphiTypeName + "_" + xEvent.DelphiDelegateName + " read F" + xEvent.DelphiName + " write " + xEvent.DelphiName + "Write;");
@@ -555,7 +555,7 @@ public sealed class TypeGenerator : GeneratorBase
         var xItem = x.PropInfo;
         bool xStatic = false;
         MethodInfo xGet = null;
-        string xName = Global.GetDelphiName(x.Name); 
+        string xName = Delphi.Keyword.ToDelphi(x.Name); 
         if (xItem.CanRead)
         {
           xGet = xItem.GetGetMethod();
@@ -609,7 +609,7 @@ public sealed class TypeGenerator : GeneratorBase
             if (!xParams[i].IsOut)
               aOutput.Write("const ");
             aOutput.Write(DelphiMethod.GetParamName(xParams[i].Name, i) + ": ");
-            aOutput.Write(DelphiType.AsString(xParams[i].ParameterType));
+            aOutput.Write(Delphi.Class.ToDelphi(xParams[i].ParameterType));
             // Generic parameters are skipped via continue but still counted here, so a skipped
             // last parameter can leave a stray separator.
             if (i < xParams.Length - 1 - xStart)
@@ -617,7 +617,7 @@ public sealed class TypeGenerator : GeneratorBase
           }
           aOutput.Write("]");
         }
-        aOutput.Write(": {0}",DelphiType.AsString(xItem.PropertyType));
+        aOutput.Write(": {0}",Delphi.Class.ToDelphi(xItem.PropertyType));
         if (xItem.CanRead && (xItem.GetGetMethod() != null) && (xItem.GetGetMethod().IsPublic))
           aOutput.Write(" read {0}Read", xName);
         if (xItem.CanWrite && (xItem.GetSetMethod() != null) && (xItem.GetSetMethod().IsPublic))
@@ -635,7 +635,7 @@ public sealed class TypeGenerator : GeneratorBase
         if (xField.IsStatic)
           aOutput.Write("class ");
         aOutput.Write("property {0}", xName);
-        aOutput.Write(": {0}", DelphiType.AsString(xField.FieldType));
+        aOutput.Write(": {0}", Delphi.Class.ToDelphi(xField.FieldType));
         aOutput.Write(" read {0}Read", xName);
         if (!xField.IsLiteral)
           aOutput.Write(" write {0}Write", xName);
@@ -786,7 +786,7 @@ public sealed class TypeGenerator : GeneratorBase
     aOutput.WriteLine("end;");
     aOutput.WriteLine();
 
-    List<EventGenerator> xEvents = Events.Where(q => q.SkipReason == null).ToList();
+    List<EventGen> xEvents = Events.Where(q => q.SkipReason == null).ToList();
     if (xEvents.Count > 0)
     {
       aOutput.WriteLine("function " + mDelphiTypeName + ".CTFireEvent(");
@@ -816,7 +816,7 @@ public sealed class TypeGenerator : GeneratorBase
         WriteThreadIdVarIfNeeded(aOutput, xParamStrings);
         for (int i = 0; i < xEvent.Params.Length; i++)
         {
-          aOutput.WriteLine("  LP" + i + " : " + DelphiType.AsString(xEvent.Params[i].ParameterType) + ";");
+          aOutput.WriteLine("  LP" + i + " : " + Delphi.Class.ToDelphi(xEvent.Params[i].ParameterType) + ";");
         }
         aOutput.WriteLine("begin");
         aOutput.WriteLine("  if not Assigned(F" + xEvent.DelphiName + ") then begin");
@@ -830,7 +830,7 @@ public sealed class TypeGenerator : GeneratorBase
           // parameter after the first.
           if (i > 0)
             aOutput.WriteLine("  Inc(aParams);");
-          var xParamType = DelphiType.AsString(xParamInfo.ParameterType);
+          var xParamType = Delphi.Class.ToDelphi(xParamInfo.ParameterType);
           if (xParamInfo.ParameterType == typeof(string))
             aOutput.WriteLine("  LP" + i + " := GetString(xThreadID, Longint(aParams^));");
           else
@@ -874,7 +874,7 @@ public sealed class TypeGenerator : GeneratorBase
     foreach (var x in Props.NonSkipped())
     {
       var xItem = x.PropInfo;
-      var xDelphiName = Global.GetDelphiName(x.Name); 
+      var xDelphiName = Delphi.Keyword.ToDelphi(x.Name); 
       MethodInfo xGet = xItem.GetGetMethod(true);
       MethodInfo xSet = xItem.GetSetMethod(true);
       if (xItem.CanRead && xGet.IsPublic)
@@ -888,7 +888,7 @@ public sealed class TypeGenerator : GeneratorBase
         aOutput.Write("function {0}.{1}Read", mDelphiTypeName, xDelphiName);
         ParameterInfo[] xParams = xGet.GetParameters();
         aOutput.Write(DelphiMethod.MethodParamsDecl("", xParams));
-        aOutput.WriteLine(": {0};", DelphiType.AsString(xItem.PropertyType));
+        aOutput.WriteLine(": {0};", Delphi.Class.ToDelphi(xItem.PropertyType));
         aOutput.WriteLine("begin");
         if (xParams.Length == 0)
         {
@@ -899,9 +899,9 @@ public sealed class TypeGenerator : GeneratorBase
               aOutput.WriteLine("  Result := StrToFloat(" + xRead + "StringResult('{0}'));", xItem.Name);
             else
               if (xItem.PropertyType.IsValueType)
-                aOutput.WriteLine("  Result := {0}(" + xRead + "('{1}'));", DelphiType.AsString(xItem.PropertyType), xItem.Name);
+                aOutput.WriteLine("  Result := {0}(" + xRead + "('{1}'));", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name);
               else
-                aOutput.WriteLine("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}')));", DelphiType.AsString(xItem.PropertyType), xItem.Name);
+                aOutput.WriteLine("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}')));", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name);
         }
         else
           {
@@ -917,12 +917,12 @@ public sealed class TypeGenerator : GeneratorBase
             else
               if (xItem.PropertyType.IsValueType)
               {
-                aOutput.Write("  Result := {0}(" + xRead + "('{1}', {2}, [", DelphiType.AsString(xItem.PropertyType), xItem.Name, xParams.Length);
+                aOutput.Write("  Result := {0}(" + xRead + "('{1}', {2}, [", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name, xParams.Length);
                 xParams2 = ")";
               }
               else
               {
-                aOutput.Write("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}', {2}, [", DelphiType.AsString(xItem.PropertyType), xItem.Name, xParams.Length);
+                aOutput.Write("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}', {2}, [", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name, xParams.Length);
                 xParams2 = "))";
               }
           for (int i = 0; i < xParams.Length; i++)
@@ -991,7 +991,7 @@ public sealed class TypeGenerator : GeneratorBase
         xRead = "CTStaticFieldGet";
       }
       aOutput.Write("function {0}.{1}Read", mDelphiTypeName, xName);
-      aOutput.WriteLine(": {0};", DelphiType.AsString(xField.FieldType));
+      aOutput.WriteLine(": {0};", Delphi.Class.ToDelphi(xField.FieldType));
       aOutput.WriteLine("begin");
       if (xField.FieldType == typeof(string))
         aOutput.Write("  Result := " + xRead + "StringResult('{0}');", xField.Name);
@@ -1000,9 +1000,9 @@ public sealed class TypeGenerator : GeneratorBase
         aOutput.Write("  Result := StrToFloat(" + xRead + "StringResult('{0}'));", xField.Name);
       else
       if (xField.FieldType.IsValueType)
-        aOutput.Write("  Result := {0}(" + xRead + "('{1}'));", DelphiType.AsString(xField.FieldType), xField.Name);
+        aOutput.Write("  Result := {0}(" + xRead + "('{1}'));", Delphi.Class.ToDelphi(xField.FieldType), xField.Name);
       else
-        aOutput.Write("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}')));", DelphiType.AsString(xField.FieldType), xField.Name);
+        aOutput.Write("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}')));", Delphi.Class.ToDelphi(xField.FieldType), xField.Name);
       aOutput.WriteLine();
       aOutput.WriteLine("end;");
       aOutput.WriteLine();
@@ -1090,12 +1090,12 @@ public sealed class TypeGenerator : GeneratorBase
           else
           if (xResultType.IsValueType)
           {
-            xBody.Append("  Result := " + DelphiType.AsString(xMethodInfo.ReturnType) + "(" + xCallName + "('" + xMethodInfo.Name + "', " + xParamsHashCode + ", ");
+            xBody.Append("  Result := " + Delphi.Class.ToDelphi(xMethodInfo.ReturnType) + "(" + xCallName + "('" + xMethodInfo.Name + "', " + xParamsHashCode + ", ");
             xBodyEnd = ")";
           }
           else
           {
-            string xResult = DelphiType.AsString(xMethodInfo.ReturnType);
+            string xResult = Delphi.Class.ToDelphi(xMethodInfo.ReturnType);
             xBody.Append("  Result := " + xResult + "(CTFindRef(" + xResult + ", " + xCallName + "('" + xMethodInfo.Name + "', " + xParamsHashCode + ", ");
             xBodyEnd = "))";
           }

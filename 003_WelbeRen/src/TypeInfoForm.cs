@@ -95,7 +95,7 @@ namespace WelbeRen
                 }
             this.lstvFields.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
 
-            foreach (EventGenerator aEventGen in myTG.Events)
+            foreach (EventGen aEventGen in myTG.Events)
                 {
                 // Events get only name and skip reason, matching the two columns of the event
                 // list.

@@ -383,7 +383,7 @@ namespace WelbeRen.Delphi
 		/// Returns null when the type can be wrapped, otherwise a short reason for the log. By-ref
 		/// types are accepted only for the primitive and string set listed here.
 		/// </summary>
-		public static string CheckType(Type aType, bool aAllowDelegates = false)
+		public static string CheckType(Type aType, bool suppressGeneratorError = false)
 		{
 			if (aType.IsPublic & aType.IsNestedPublic & !aType.IsByRef)
 				return "Not public";
@@ -416,7 +416,7 @@ namespace WelbeRen.Delphi
 
 			if (aType.IsSubclassOf(typeof(Delegate)))
 			{
-				if (aAllowDelegates)
+				if (suppressGeneratorError)
 					return null;
 				return "Delegate class";
 			}

@@ -31,9 +31,9 @@ namespace WelbeRen.Delphi
       var xGen = new MethodGen.Right(
         aCall: xCall,
         aClassName: mClass.DelphiClassName,
-        aMethodName: Name,
+        aName: Name,
         aParams: Info.GetParameters(),
-        aVTableSlot: 0,
+        aNonStreamParamCount: 0,
         aReturnType: null,
         aIsStatic: false
       );

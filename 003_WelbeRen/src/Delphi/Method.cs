@@ -66,9 +66,9 @@ namespace WelbeRen.Delphi
       var xGen = new MethodGen.Right(
         aCall: new ReflectionCall("TRight.MethodCall", Info.IsStatic, Info.Name) + mParamsHash,
         aClassName: mClass.DelphiClassName,
-        aMethodName: MethodGen.Method.GetDelphiMethodName(Name),
+        aName: MethodGen.Method.GetDelphiMethodName(Name),
         aParams: Info.GetParameters(),
-        aVTableSlot: 0,
+        aNonStreamParamCount: 0,
         aReturnType: Info.ReturnType,
         aIsStatic: Info.IsStatic
         );

@@ -36,8 +36,8 @@ namespace WelbeRen.Delphi
 
       UnitName = ToUnitName(aAsm.GetName());
       var path = System.IO.Path.Combine(mOutputPath, UnitName + ".pas");
-      // A read-only .pas file is left untouched, and the constructor returns before mOut and
-      // mVersion are set, so Write must not be called on such a unit.
+      // A read-only .pas file is left untouched: the constructor returns before mOut and mVersion
+      // are set, and Write then writes nothing.
       if (System.IO.File.Exists(path) && (System.IO.File.GetAttributes(path) & System.IO.FileAttributes.ReadOnly) == System.IO.FileAttributes.ReadOnly)
       {
         Logger.Log("Skipping: " + UnitName + ".pas is read only.");
@@ -74,6 +74,10 @@ namespace WelbeRen.Delphi
     /// </summary>
     public void Write()
     {
+      if (mOut == null)
+      {
+        return;
+      }
       Logger.Title("Assembly: " + UnitName);
       Logger.Log("CrossTalk " + mVersion);
 

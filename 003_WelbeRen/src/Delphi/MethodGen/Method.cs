@@ -118,9 +118,8 @@ namespace WelbeRen.Delphi.MethodGen
         {
           s.AppendLine(item.Modifier + " " + item.Name + ": " + item.Type + ";");
         }
-        // This removes the trailing ";" together with the newline added by AppendLine, which is 3
-        // characters when the newline is CR LF.
-        s.Length -= 3;
+        // This removes the trailing ";" together with the line end added by AppendLine.
+        s.Length -= 1 + Environment.NewLine.Length;
         s.Append(")");
         aOut += s.ToString();
       }
