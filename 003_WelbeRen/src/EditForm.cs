@@ -58,6 +58,7 @@ namespace WelbeRen
     {
       var lAsm = SelectedAsm;
       mFilling = true;
+      lboxTypes.BeginUpdate();
       lboxTypes.Items.Clear();
       butnRemove.Enabled = lAsm != null && !mConfig.AlwaysIncludedAsms.Contains(lAsm.Assembly);
       chckAllTypes.Enabled = lAsm != null;
@@ -68,6 +69,7 @@ namespace WelbeRen
           lboxTypes.Items.Add(lType.FullName, lAsm.Types.Contains(lType.FullName));
       }
       lboxTypes.Enabled = lAsm != null && !lAsm.GenerateAllTypes;
+      lboxTypes.EndUpdate();
       mFilling = false;
     }
 
