@@ -79,10 +79,10 @@ namespace CrossTalkRight
     private unsafe delegate UInt32 EventHandlerDelegate(UInt32 aObjID, UInt64* aParams, UInt32 aEventCallID, int aEventIdx);
 
 
-    public static int SetEventHandler(int aHandler)
+    public static int SetEventHandler(IntPtr aHandler)
     {
       mEventHandler = (EventHandlerDelegate)Marshal.GetDelegateForFunctionPointer(
-        new IntPtr(aHandler),
+        aHandler,
         typeof(EventHandlerDelegate));
 
       return 0;
