@@ -107,4 +107,39 @@ namespace ClassGenUI {
     [PreserveSig()]
     int Clone(out IAssemblyEnum ppEnum);
   }
+
+  /// <summary>
+  /// An assembly's name in the Fusion API; its slots in order, up to GetDisplayName.
+  /// </summary>
+  [ComImport, Guid("CD193BC0-B4BC-11d2-9833-00C04FC31D2E")]
+  [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+  internal interface IAssemblyName {
+    [PreserveSig]
+    int SetProperty(int propertyId, IntPtr pvProperty, int cbProperty);
+
+    [PreserveSig]
+    int GetProperty(int propertyId, IntPtr pvProperty, ref int pcbProperty);
+
+    [PreserveSig]
+    int FinalizeName();
+
+    /// <summary>
+    /// With a null buffer, pccDisplayName receives the length needed, terminator included.
+    /// </summary>
+    [PreserveSig]
+    int GetDisplayName([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder szDisplayName,
+                       ref int pccDisplayName, int displayFlags);
+  }
+
+  /// <summary>
+  /// The FUSION_INSTALL_REFERENCE layout.
+  /// </summary>
+  [StructLayout(LayoutKind.Sequential, CharSet=CharSet.Unicode)]
+  internal class InstallReference {
+    public int    cbSize;
+    public int    flags;
+    public Guid   guidScheme;
+    public string identifier;
+    public string nonCanonicalData;
+  }
 }

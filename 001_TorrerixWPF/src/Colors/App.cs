@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows.Media;
-using Torrerix.Core.Reflection;
 
 namespace Torrerix.WPF.Colors
 {
