@@ -28,7 +28,8 @@ namespace WelbeRen
       public string Name { get { return mName; } }
       protected string mLocator;
       public string Locator { get { return mLocator; } }
-      // Set from the locator's prefix: under Mono, mscorlib's Assembly.GlobalAssemblyCache is false.
+      // Kept from how the assembly came in (a GAC: locator, or a GAC assembly), since under Mono
+      // mscorlib's Assembly.GlobalAssemblyCache is false.
       public bool IsGAC { get; private set; }
       protected ConfigurationFile mConfig;
       public readonly ObservableCollection<string> Types = new ObservableCollection<string>();

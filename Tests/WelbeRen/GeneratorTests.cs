@@ -44,6 +44,10 @@ namespace Tests.WelbeRen
       Assert.Contains("    aA := Results.ReadInt32;\n    aB := Results.ReadString;", xFixture);
       Assert.Contains("  with TRight.MethodCall(nil, CTFullTypeName, 'Twice', 1453052650, xParams) do try", xFixture);
       Assert.Contains("    procedure Save(\n      const aStream: Unreferenced); overload;", xFixture);
+      // Overloads that map to the same Delphi types are numbered; others share the name.
+      Assert.Contains("    procedure Point(\n      const aAt: Pointer); overload;", xFixture);
+      Assert.Contains("    procedure Point1(\n      const aAt: Pointer); overload;", xFixture);
+      Assert.Contains("    function AddNET(\n      const aShade: Shade): Int32; overload;", xFixture);
       Assert.Contains("  Counter_ChangedHandler = procedure(", xFixture);
       Assert.Contains("  TRight.SetEvent(Self, 'Changed', 0);", xFixture);
       Assert.Contains("initialization\n  TMiddle.AddAssembly('" + typeof(Fixture.Counter).Assembly.Location + "');\n\nend.", xFixture);
@@ -60,18 +64,6 @@ namespace Tests.WelbeRen
 
       Assert.Contains("  Using Counter", xMessages);
       Assert.Contains("    Property: History, skipping, Generic Type", xMessages);
-    }
-
-    [Fact]
-    public void OverloadsThatMapAlikeAreNumbered()
-    {
-      var xProject = TestProject.Sample();
-      Generate(xProject);
-      var xFixture = Unit(xProject, "NET.Fixture.pas");
-
-      Assert.Contains("    procedure Point(\n      const aAt: Pointer); overload;", xFixture);
-      Assert.Contains("    procedure Point1(\n      const aAt: Pointer); overload;", xFixture);
-      Assert.Contains("    function AddNET(\n      const aShade: Shade): Int32; overload;", xFixture);
     }
 
     [Fact]
