@@ -84,44 +84,31 @@ namespace WelbeRen
     }
 
     // ========================================================================
-    public void AddGacAssembly( string aName )
+    // Adds a GAC assembly by name (AddGacAsm) or a user assembly file (AddUserAsm).
+    public void AddAssembly( string aLocator, bool aFromGAC )
     {
       try
       {
-        if (!SelectExisting(mConfig.LoadAssembly(aName, aFromGAC: true)))
-          RefreshAssemblies(mConfig.AddGacAsm(aName));
+        if (!SelectExisting(mConfig.LoadAssembly(aLocator, aFromGAC)))
+          RefreshAssemblies(aFromGAC ? mConfig.AddGacAsm(aLocator) : mConfig.AddUserAsm(aLocator));
       }
       catch (Exception ex)
       {
-        MessageBox.Show(ex.Message, "Cannot add " + aName);
-      }
-    }
-
-    // ========================================================================
-    public void AddUserAssembly( string aPathName )
-    {
-      try
-      {
-        if (!SelectExisting(mConfig.LoadAssembly(aPathName, aFromGAC: false)))
-          RefreshAssemblies(mConfig.AddUserAsm(aPathName));
-      }
-      catch (Exception ex)
-      {
-        MessageBox.Show(ex.Message, "Cannot add " + aPathName);
+        MessageBox.Show(ex.Message, "Cannot add " + aLocator);
       }
     }
 
     // ========================================================================
     private void butnAddGac_Click( object sender, EventArgs e )
     {
-      AddGacAssembly(textGacName.Text.Trim());
+      AddAssembly(textGacName.Text.Trim(), true);
     }
 
     // ========================================================================
     private void butnAddUser_Click( object sender, EventArgs e )
     {
       if (dialogAddUser.ShowDialog() == DialogResult.OK)
-        AddUserAssembly(dialogAddUser.FileName);
+        AddAssembly(dialogAddUser.FileName, false);
     }
 
     // ========================================================================

@@ -94,9 +94,9 @@ namespace Tests.WelbeRen
         var xRemove = Find<Button>(xForm, "butnRemove");
         Assert.Equal(3, xAsms.Items.Count);
 
-        xForm.AddGacAssembly(typeof(Uri).Assembly.FullName);
-        xForm.AddGacAssembly(typeof(Uri).Assembly.FullName);
-        xForm.AddUserAssembly(TestProject.FixturePath);
+        xForm.AddAssembly(typeof(Uri).Assembly.FullName, true);
+        xForm.AddAssembly(typeof(Uri).Assembly.FullName, true);
+        xForm.AddAssembly(TestProject.FixturePath, false);
         Assert.Equal(new[] { "System.Xml", "Fixture", "mscorlib", "System" }, xAsms.Items.Cast<object>().Select(q => q.ToString()));
 
         xAsms.SelectedIndex = 2;
@@ -118,7 +118,7 @@ namespace Tests.WelbeRen
         Assert.Contains("USER:..\\Fixture.dll\n*\n", File.ReadAllText(xProject));
         Assert.DoesNotContain("GAC:System,", File.ReadAllText(xProject));
 
-        var xShown = WhileShown(() => xForm.AddGacAssembly("No.Such.Assembly"), q => q.Close());
+        var xShown = WhileShown(() => xForm.AddAssembly("No.Such.Assembly", true), q => q.Close());
         Assert.Contains("MessageBox", xShown.Single().GetType().Name);
       }
     }
@@ -129,7 +129,7 @@ namespace Tests.WelbeRen
       var xProject = TestProject.Sample();
       var xForm = new EditForm(xProject);
       xForm.Show();
-      xForm.AddGacAssembly(typeof(Uri).Assembly.FullName);
+      xForm.AddAssembly(typeof(Uri).Assembly.FullName, true);
       var xShown = WhileShown(() => xForm.Close(), q => q.DialogResult = DialogResult.Yes);
       Assert.Single(xShown);
       Assert.Contains("GAC:" + typeof(Uri).Assembly.FullName, File.ReadAllText(xProject));
