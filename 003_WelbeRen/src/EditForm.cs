@@ -50,7 +50,9 @@ namespace WelbeRen
       foreach (var lAsm in mConfig.Assemblies)
         lboxAssemblies.Items.Add(lAsm);
       lboxAssemblies.SelectedItem = aSelect;
-      ShowAssembly();
+      // A selected item is shown through SelectedIndexChanged.
+      if (aSelect == null)
+        ShowAssembly();
     }
 
     // ========================================================================
@@ -114,12 +116,9 @@ namespace WelbeRen
     // ========================================================================
     private void butnRemove_Click( object sender, EventArgs e )
     {
-      var lAsm = SelectedAsm;
-      if (lAsm != null && !mConfig.AlwaysIncludedAsms.Contains(lAsm.Assembly))
-      {
-        mConfig.Assemblies.Remove(lAsm);
-        RefreshAssemblies(null);
-      }
+      // The button is enabled only for a selected assembly that is not always included.
+      mConfig.Assemblies.Remove(SelectedAsm);
+      RefreshAssemblies(null);
     }
 
     // ========================================================================
