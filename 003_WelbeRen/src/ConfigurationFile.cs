@@ -195,7 +195,7 @@ namespace WelbeRen
     public void SetFile(string aPathName)
     {
       Project = aPathName;
-      ProjectPath = Path.GetDirectoryName(aPathName);
+      ProjectPath = Path.GetDirectoryName(Path.GetFullPath(aPathName));
     }
 
     private void Load()

@@ -12,7 +12,18 @@ namespace Tests.WelbeRen
     public void Version3IsReadAndRewrittenAsVersion4()
     {
       var xPath = TestProject.Write("3\nAutoGen\nGAC:" + TestProject.XmlFullName + "\nUSER:..\\Fixture.dll\n\n# a comment\nFixture.Counter\nSystem.Xml.XmlDocument\n");
-      var xConfig = new ConfigurationFile(xPath, true);
+      // Named by a path relative to the current folder, as on a command line.
+      var xCurrent = Environment.CurrentDirectory;
+      Environment.CurrentDirectory = TestProject.Bin;
+      ConfigurationFile xConfig;
+      try
+      {
+        xConfig = new ConfigurationFile(Path.Combine(Path.GetFileName(Path.GetDirectoryName(xPath)), "p.ctp"), true);
+      }
+      finally
+      {
+        Environment.CurrentDirectory = xCurrent;
+      }
 
       Assert.Equal(new[] { "System.Xml", "Fixture", "mscorlib" }, xConfig.Assemblies.Select(q => q.Name));
       Assert.Equal(new[] { "Fixture.Counter" }, xConfig.Assemblies[1].Types);
