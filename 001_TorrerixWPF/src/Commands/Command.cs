@@ -92,10 +92,11 @@ namespace Torrerix.WPF.Commands
                                     )
                                     {
                                         // Modifiers must match exactly, so Ctrl+Shift does not
-                                        // fire a gesture declared as Ctrl.
+                                        // fire a gesture declared as Ctrl. While Alt is held the
+                                        // key comes as Key.System, with the real one in SystemKey.
                                         if (
                                           (Keyboard.Modifiers == xInst.AltGestureModifiers)
-                                          && aArgs.Key == xInst.AltGestureKey
+                                          && (aArgs.Key == Key.System ? aArgs.SystemKey : aArgs.Key) == xInst.AltGestureKey
                                         )
                                         {
                                             // Runs through CanExecute first; the element itself is
