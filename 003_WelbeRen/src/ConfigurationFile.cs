@@ -383,9 +383,11 @@ namespace WelbeRen
           {
             Uri xAbsolute = new Uri(xAsm.Locator);
             // The trailing separator makes MakeRelativeUri treat ProjectPath as a directory and
-            // not as a file name. The URI form uses '/', which is converted back to '\'.
+            // not as a file name. The URI form is unescaped and uses '/', which is converted back
+            // to '\'; a file on another drive has no relative form and keeps its full path.
             Uri xRelativeTo = new Uri(ProjectPath + "\\");
-            string xRelative = xRelativeTo.MakeRelativeUri(xAbsolute).ToString().Replace('/', '\\');
+            Uri xRelativeUri = xRelativeTo.MakeRelativeUri(xAbsolute);
+            string xRelative = xRelativeUri.IsAbsoluteUri ? xAsm.Locator : Uri.UnescapeDataString(xRelativeUri.ToString()).Replace('/', '\\');
             xWriter.WriteLine("USER:" + xRelative);
           }
           if (xAsm.GenerateAllTypes)

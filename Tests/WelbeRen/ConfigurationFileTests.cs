@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using WelbeRen;
 using Xunit;
 
@@ -99,6 +101,16 @@ namespace Tests.WelbeRen
       xConfig.Save();
 
       Assert.Equal("4\nAutoGen False\n\nUSER:..\\Fixture.dll\n*\n\n", File.ReadAllText(xPath).Replace("\r\n", "\n"));
+
+      // A folder name with a space is written as it is, so the project loads again.
+      var xLib = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(xPath), "my lib")).FullName;
+      var xBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Spaced"), AssemblyBuilderAccess.Save, xLib);
+      xBuilder.DefineDynamicModule("Spaced", "Spaced.dll");
+      xBuilder.Save("Spaced.dll");
+      xConfig.AddUserAsm(Path.Combine(xLib, "Spaced.dll"));
+      xConfig.Save();
+      Assert.Contains("USER:my lib\\Spaced.dll", File.ReadAllLines(xPath));
+      Assert.Equal("Spaced", new ConfigurationFile(xPath, true).Assemblies[1].Name);
     }
 
     [Fact]
