@@ -9,7 +9,8 @@ namespace Fixture
 
   public class Counter
   {
-    public const string Title = "Counter";
+    public const string Title = "Counter's";
+    public const char Mark = 'c';
     public int Step = 1;
     public Shade Tint;
     private readonly string[] mNames = { "zero", "one", "two" };

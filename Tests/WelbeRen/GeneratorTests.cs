@@ -35,7 +35,8 @@ namespace Tests.WelbeRen
       Assert.Contains("uses\n  NET.mscorlib,\n  SysUtils, Windows,", xFixture);
       Assert.Contains("  Counter = class;\n", xFixture);
       Assert.Contains("  Shade = (\n    Light = 0\n    , Dark = 5\n  );", xFixture);
-      Assert.Contains("    const Title: string = 'Counter';", xFixture);
+      Assert.Contains("    const Title: string = 'Counter''s';", xFixture);
+      Assert.Contains("    const Mark: Char = 'c';", xFixture);
       Assert.Contains("    property Item[const aIndex: Int32]: string read ItemRead write ItemWrite; default;", xFixture);
       Assert.Contains("    property Step: Int32 read StepRead write StepWrite;", xFixture);
       Assert.Contains("    constructor Create(\n      const aStart: Int32); reintroduce; overload;", xFixture);

@@ -15,12 +15,11 @@ namespace WelbeRen.Delphi
 
     protected override void WritePublic()
     {
-      // String constants are wrapped in single quotes. A value containing a quote is written
-      // unchanged.
+      // String and char constants are wrapped in single quotes, with a quote in the value doubled.
       var xValue = mInfo.GetRawConstantValue().ToString();
-      if (mInfo.FieldType == typeof(string))
+      if (mInfo.FieldType == typeof(string) || mInfo.FieldType == typeof(char))
       {
-        xValue = "'" + xValue + "'";
+        xValue = "'" + xValue.Replace("'", "''") + "'";
       }
       mOut *= "    const "
        + Keyword.ToDelphi(mInfo.Name)
