@@ -410,7 +410,7 @@ public sealed class TypeGenerator : GeneratorBase
       foreach (var xEvent in Events.Where(q => q.SkipReason == null))
         aOutput.WriteLine("    F" + xEvent.DelphiName + ": "+ mDelphiTypeName + "_" + xEvent.DelphiDelegateName + ";");
       // Events.Count also counts skipped events. A type whose events were all skipped still gets
-      // the blank line and the CTFireEvent override.
+      // the blank line, but the CTFireEvent override only with an event that is written.
       if (Events.Count > 0)
         aOutput.WriteLine();
 
@@ -484,7 +484,7 @@ public sealed class TypeGenerator : GeneratorBase
       aOutput.WriteLine("  protected");
       aOutput.WriteLine("    class function CTFullTypeName: string; override;");
       aOutput.WriteLine("  public");
-      if (Events.Count > 0)
+      if (Events.Any(q => q.SkipReason == null))
         aOutput.WriteLine("    function CTFireEvent(aParams: PUInt64; aEventCallID: Cardinal; aEventIdx: Integer): Cardinal; override;");
 
       foreach (var xPair in Methods)
@@ -766,14 +766,13 @@ public sealed class TypeGenerator : GeneratorBase
     if (mType.IsEnum)
     {
       string[] xEnumNames = Enum.GetNames(mType);
-      // The cast works only when the enum's underlying type is int. Enums of any other underlying
-      // type make it throw InvalidCastException.
-      int[] xEnumValues = (int[])Enum.GetValues(mType);
+      // Each value is written as its number, whatever the enum's underlying type.
+      Array xEnumValues = Enum.GetValues(mType);
       for (int i = 0; i < xEnumNames.Length; i++)
       {
         aOutput.WriteLine("class function " + mDelphiTypeName + "." + xEnumNames[i] + ": Longword;");
         aOutput.WriteLine("begin");
-        aOutput.WriteLine("   Result := " + xEnumValues[i] + ";");
+        aOutput.WriteLine("   Result := " + ((Enum)xEnumValues.GetValue(i)).ToString("D") + ";");
         aOutput.WriteLine("end;");
         aOutput.WriteLine();
       }
