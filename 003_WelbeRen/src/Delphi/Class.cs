@@ -1013,9 +1013,9 @@ namespace WelbeRen.Delphi
 
 				mOut *= "function ByteArray.AsDelphiArray: TBytes;";
 				mOut *= "begin";
-				// The result is sized to the .NET array length before the copy.
+				// The result is sized to the .NET array length before the copy; an empty array copies nothing.
 				mOut *= "  SetLength(Result, Length);";
-				mOut *= "  CopyToDelphiArray(Result);";
+				mOut *= "  if Length > 0 then CopyToDelphiArray(Result);";
 				mOut *= "end;";
 			}
 

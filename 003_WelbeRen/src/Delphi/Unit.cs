@@ -193,7 +193,7 @@ namespace WelbeRen.Delphi
         }
         else
         {
-          mOut *= "  TMiddle.AddAssembly('" + mAsm.Location + "');";
+          mOut *= "  TMiddle.AddAssembly('" + mAsm.Location.Replace("'", "''") + "');";
         }
       }
 
