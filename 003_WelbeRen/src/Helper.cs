@@ -8,8 +8,8 @@ namespace WelbeRen
     public static void ShowEditForm(string projPath, string title)
     {
       // Shows the editor modally; the call blocks until it closes.
-      var frm = new EditForm(projPath) { Text = title };
-      frm.ShowDialog();
+      using (var frm = new EditForm(projPath) { Text = title })
+        frm.ShowDialog();
     }
   }
 }

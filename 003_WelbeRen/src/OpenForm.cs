@@ -39,8 +39,8 @@ namespace WelbeRen
     {
       // Modal; the project path is unchanged afterwards, so the edited file is what Generate later
       // reads.
-      EditForm f = new EditForm( mProject );
-      f.ShowDialog();
+      using (EditForm f = new EditForm( mProject ))
+        f.ShowDialog();
     }
 
     // ========================================================================
