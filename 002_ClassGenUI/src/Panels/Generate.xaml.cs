@@ -87,6 +87,12 @@ namespace ClassGenUI.Panels {
           lGen.DoOnMessage("Completed");
         }
       };
+      // Raised on the UI thread; a failed run logs its exception's message.
+      lWorker.RunWorkerCompleted += (aSender, aArgs) => {
+        if (aArgs.Error != null) {
+          Log(aArgs.Error.Message);
+        }
+      };
       lWorker.RunWorkerAsync();
     }
 

@@ -66,10 +66,10 @@ namespace ClassGenUI.Panels {
 
     void LoadTypes() {
       // Rebuilt from all configured assemblies on every load, so checks reflect the current
-      // config.
+      // config. A listed name its assembly no longer holds gives a null entry, which is left out.
       mUsedTypes.Clear();
       foreach (var lAsm in App.Config.Assemblies) {
-        mUsedTypes.AddRange(lAsm.GetTypes());
+        mUsedTypes.AddRange(lAsm.GetTypes().Where(q => q != null));
       }
 
       mItems.Clear();
