@@ -699,7 +699,7 @@ namespace CrossTalkRight
       for (int i = 0; i < aParams.Length; i++)
       {
         Object par = aParams[i];
-        Type wType = par.GetType();
+        Type wType = par == null ? null : par.GetType();
 
         if (wType == typeof(short))  wParams[i] = (UInt64)((short)aParams[i]);
         else if (wType == typeof(int))  wParams[i] = (UInt64)((int)aParams[i]);
@@ -833,7 +833,11 @@ namespace CrossTalkRight
       if (wHandle == IntPtr.Zero) throw new Exception("Could not load DLL");
 
       IntPtr wInitProc = GetProcAddress(wHandle, "CrossTalkInit");
-      if (wInitProc == IntPtr.Zero) throw new Exception("Cannot find CrossTalkInit");
+      if (wInitProc == IntPtr.Zero)
+      {
+        FreeLibrary(wHandle);
+        throw new Exception("Cannot find CrossTalkInit");
+      }
 
 
       mDelphiInit = (DelphiInitDelegate)Marshal.GetDelegateForFunctionPointer(

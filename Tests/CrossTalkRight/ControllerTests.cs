@@ -161,6 +161,8 @@ namespace Tests.CrossTalkRight
 #pragma warning restore 618
       Assert.Equal(0, c.ObjectMatch(xEventThread, (int)EventParam(0), out uint xSender));
       Assert.Equal(17u, xSender);
+      // A null sender has no type to convert, and is refused as such.
+      Assert.Equal("Unhandled type in event params.", Assert.Throws<ECTException>(() => Controller.HandleEvent(new object[] { null, 1 }, 17, 3)).Message);
 
       Assert.Equal(-3, c.SetEvent(ThreadID, 17, "Nothing", 0));
     }
