@@ -180,7 +180,7 @@ namespace WelbeRen
 
       // Referenced enums are added to the included types. Other referenced types not already
       // included are recorded as unmapped before the units are written.
-      foreach (var xType in xReferencedClasses.Where(q => q.IsEnum).OrderBy(q => q.Name).OrderBy(q => q.Name).ToList())
+      foreach (var xType in xReferencedClasses.Where(q => q.IsEnum).OrderBy(q => q.Name).ToList())
       {
         Global.IncludedTypes.Add(xType);
       }

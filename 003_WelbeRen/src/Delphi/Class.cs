@@ -151,7 +151,7 @@ namespace WelbeRen.Delphi
 		public static string ToDelphi(Type aType, bool aCommentsOk = true, bool aUnitPrefix = false)
 		{
 			aCommentsOk = false;
-			bool isEvent = false;
+			bool isFixedName = false;
 			string result = null;
 			string comment = null;
 
@@ -223,7 +223,7 @@ namespace WelbeRen.Delphi
 				result = "TCTArray";
 				// The flag keeps the fixed TCTArray name from keyword escaping, unit prefixing and
 				// the unmapped check.
-				isEvent = true;
+				isFixedName = true;
 			}
 			else if (aType.IsClass)
 			{
@@ -243,7 +243,7 @@ namespace WelbeRen.Delphi
 			// Only the last dotted part is kept and nested-type separators become underscores,
 			// e.g. "A.B.Outer+Inner" becomes "Outer_Inner".
 			result = result.Split('.').Last().Replace("+", "_");
-			if (!isEvent)
+			if (!isFixedName)
 			{
 				result = Keyword.ToDelphi(result);
 				if (aUnitPrefix)
@@ -361,17 +361,17 @@ namespace WelbeRen.Delphi
 				}
 
 				// Un-overload
-				int con = 1;
+				int counter = 1;
 				string hash = overloadHash.ToString();
-				if (methodNames.TryGetValue(hash, out con))
+				if (methodNames.TryGetValue(hash, out counter))
 				{
-					con++;
-					methodNames[hash] = con;
+					counter++;
+					methodNames[hash] = counter;
 				}
 				else
-					methodNames.Add(hash, con);
+					methodNames.Add(hash, counter);
 
-				if (con > 0) name += con;
+				if (counter > 0) name += counter;
 
 				result.Add(new KeyValuePair<string, MethodBase>(name, info));
 			}
@@ -925,24 +925,24 @@ namespace WelbeRen.Delphi
 			// .NET type name; instance members pass Self plus an empty literal for the type name.
 			aDelphiName = Keyword.ToDelphi(aDelphiName);
 
-			Call w = new Call("TRight." + aFuncName);
+			Call call = new Call("TRight." + aFuncName);
 			if (aIsStatic)
 			{
-				w += "nil";
-				w += "CTFullTypeName";
+				call += "nil";
+				call += "CTFullTypeName";
 			}
 			else
 			{
-				w += "Self";
-				w.Params.AddLiteral("");
+				call += "Self";
+				call.Params.AddLiteral("");
 			}
 
-			w *= aName;
+			call *= aName;
 
 			// The 0 means no trailing value parameter is excluded for a getter. The result is read
 			// from the Results stream into Result, and the wrapper is freed in finally.
-			Right method = new Right(w, DelphiClassName, aDelphiName + "Read", aParams, 0, aRetType, aIsStatic);
-			method *= "  with " + w.Top().ToString() + " do try";
+			Right method = new Right(call, DelphiClassName, aDelphiName + "Read", aParams, 0, aRetType, aIsStatic);
+			method *= "  with " + call.Top().ToString() + " do try";
 			method.ReadParamFromStream("    ", "Results", "Result", aRetType);
 			method *= "  finally Free; end;";
 			method.WriteImplementation(aOut);
@@ -953,19 +953,19 @@ namespace WelbeRen.Delphi
 			aDelphiName = Keyword.ToDelphi(aDelphiName);
 			aValueName = MethodGen.Method.ToDelphiParamName(aValueName, 0);
 
-			Call w = new Call("TRight." + aFuncName);
+			Call call = new Call("TRight." + aFuncName);
 			if (aIsStatic)
 			{
-				w += "nil";
-				w += "CTFullTypeName";
+				call += "nil";
+				call += "CTFullTypeName";
 			}
 			else
 			{
-				w += "Self";
-				w.Params.AddLiteral("");
+				call += "Self";
+				call.Params.AddLiteral("");
 			}
 
-			w *= aName;
+			call *= aName;
 
 			// Values with a box class are wrapped before being passed to the bridge; other values,
 			// such as objects, are passed as is.
@@ -981,14 +981,14 @@ namespace WelbeRen.Delphi
 
 				res.Append(")");
 
-				w += res.ToString();
+				call += res.ToString();
 			}
 			else
-				w += aValueName;
+				call += aValueName;
 
 			// The 1 excludes the trailing value parameter from the index parameters.
-			Right method = new Right(w, DelphiClassName, aDelphiName + "Write", aParams, 1, null, aIsStatic);
-			method.Body.AppendLine("  " + w.Top().ToString() + ";");
+			Right method = new Right(call, DelphiClassName, aDelphiName + "Write", aParams, 1, null, aIsStatic);
+			method.Body.AppendLine("  " + call.Top().ToString() + ";");
 			method.WriteImplementation(aOut);
 		}
 
@@ -1134,7 +1134,6 @@ namespace WelbeRen.Delphi
 			foreach (CTPropInfo prop in Props.NonSkipped())
 			{
 				PropertyInfo info = prop.PropInfo;
-				string name = Keyword.ToDelphi(prop.Name);
 
 				MethodInfo getMethod = info.GetGetMethod(true);
 				if (info.CanRead && getMethod.IsPublic)
@@ -1154,7 +1153,6 @@ namespace WelbeRen.Delphi
 
 			foreach (FieldInfo info in Variables)
 			{
-				string name = Keyword.ToDelphi(info.Name);
 				// Fields have no index parameters, so null is passed, and the setter value is
 				// always named Value.
 				GenGetValue(mOut, "GetFieldValue", info.Name, info.Name, null, info.FieldType, info.IsStatic);

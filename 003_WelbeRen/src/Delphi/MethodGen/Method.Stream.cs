@@ -48,17 +48,16 @@ namespace WelbeRen.Delphi.MethodGen
       }
       else m = localType.Name;
 
-      var x = new Call.Call(aStream + ".Read" + m);
+      var call = new Call.Call(aStream + ".Read" + m);
 
       // Objects and enums are read with their generic reader and then wrapped in a cast to the
       // Delphi type.
       if (localType == typeof(object) || localType.IsEnum)
       {
-        var w = Class.ToDelphi(aType, false, true);
-        x.Wrap(w);
+        call.Wrap(Class.ToDelphi(aType, false, true));
       }
 
-      Body.AppendLine(aTabs + aResultVar + " := " + x.Top().ToString() + ";");
+      Body.AppendLine(aTabs + aResultVar + " := " + call.Top().ToString() + ";");
     }
   }
 }

@@ -164,8 +164,7 @@ namespace WelbeRen.Delphi.MethodGen
 
     public static string ParamDecl(string aName, int aIndex, Type aType, bool aIsEvent = false)
     {
-      Type t = aType;
-      var s = Class.ToDelphi(t, true);
+      var s = Class.ToDelphi(aType, true);
       if (aIsEvent && Class.HasObjectReturn(aType))
       {
         s = "TEventParam<" + s + ">";
