@@ -57,8 +57,8 @@ public sealed class TypeGenerator : GeneratorBase
     foreach (var x in mType.GetProperties(System.Reflection.BindingFlags.Instance |
       System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public))
     {
-      var xType = SkipType(x.PropertyType);
-      string xName = "";
+      var xSkipReason = SkipType(x.PropertyType);
+      string xSuffix = "";
       // Properties with the same name, such as indexers, get a numeric suffix: the first duplicate
       // of Item becomes Item1, the next Item2. Only numbers from 1 to 999 are tried; once those
       // run out, Add throws on the duplicate key.
@@ -66,16 +66,16 @@ public sealed class TypeGenerator : GeneratorBase
       {
         for (int i = 1; i <= 999; i++)
         {
-          xName = i.ToString();
-          if (!Props.Contains(x.Name + xName))
+          xSuffix = i.ToString();
+          if (!Props.Contains(x.Name + xSuffix))
             break;
         }
       }
       // Skipped properties are still stored, with their reason, so that All() can report them.
       // Callers that emit code use NonSkipped().
-      Props.Add(x.Name + xName, x, xType);
-      if (xType != null)
-        DoMessage("    Property: " + x.Name + ", skipping, " + xType);
+      Props.Add(x.Name + xSuffix, x, xSkipReason);
+      if (xSkipReason != null)
+        DoMessage("    Property: " + x.Name + ", skipping, " + xSkipReason);
     }
   }
 
@@ -96,12 +96,12 @@ public sealed class TypeGenerator : GeneratorBase
     foreach (var x in mType.GetFields(BindingFlags.Instance | 
       BindingFlags.Static | BindingFlags.Public))
     {
-      var xType = SkipType(x.FieldType);
+      var xSkipReason = SkipType(x.FieldType);
       // Field names are unique within one type's public fields, so a duplicate name would make
       // SortedDictionary.Add throw.
-      Fields.Add(x.Name, new CTFieldInfo(x, xType));
-      if (xType != null)
-        DoMessage("    Field: " + x.Name + ", skipping, " + xType);
+      Fields.Add(x.Name, new CTFieldInfo(x, xSkipReason));
+      if (xSkipReason != null)
+        DoMessage("    Field: " + x.Name + ", skipping, " + xSkipReason);
     }
   }
 
@@ -312,8 +312,8 @@ public sealed class TypeGenerator : GeneratorBase
     {
       if ((aType != typeof(string)) && !aType.IsArray && (aType != typeof(object)) && !aType.IsByRef)
       {
-        var xType = SkipType(aType);
-        if (xType == null)
+        var xSkipReason = SkipType(aType);
+        if (xSkipReason == null)
           xGood = true;
       }
     }
@@ -804,9 +804,8 @@ public sealed class TypeGenerator : GeneratorBase
       aOutput.WriteLine("end;");
       aOutput.WriteLine();
 
-      foreach (var x in xEvents)
+      foreach (var xEvent in xEvents)
       {
-        var xEvent = x;
         // String parameters are fetched by thread ID, so xThreadID is declared and set only when
         // at least one parameter is a string.
         var xParamStrings = xEvent.Params.Count(q => q.ParameterType == typeof(string)) > 0;
@@ -904,25 +903,25 @@ public sealed class TypeGenerator : GeneratorBase
         }
         else
           {
-          string xParams2 = "";
+          string xClosing = "";
           if (xItem.PropertyType == typeof(string))
             aOutput.Write("  Result := " + xRead + "StringResult('{0}', {1}, [", xItem.Name, xParams.Length);
           else
             if (IsDecimalType(xItem.PropertyType))
             {
               aOutput.Write("  Result := StrToFloat(" + xRead + "StringResult('{0}', {1}, [", xItem.Name, xParams.Length);
-              xParams2 = ")";
+              xClosing = ")";
             }
             else
               if (xItem.PropertyType.IsValueType)
               {
                 aOutput.Write("  Result := {0}(" + xRead + "('{1}', {2}, [", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name, xParams.Length);
-                xParams2 = ")";
+                xClosing = ")";
               }
               else
               {
                 aOutput.Write("  Result := {0}(CTFindRef({0}, " + xRead + "('{1}', {2}, [", Delphi.Class.ToDelphi(xItem.PropertyType), xItem.Name, xParams.Length);
-                xParams2 = "))";
+                xClosing = "))";
               }
           for (int i = 0; i < xParams.Length; i++)
           {
@@ -934,7 +933,7 @@ public sealed class TypeGenerator : GeneratorBase
           }
           aOutput.WriteLine("], ");
           aOutput.Write(GetParamTypes(xParams));
-          aOutput.WriteLine(xParams2 + ");");
+          aOutput.WriteLine(xClosing + ");");
         }
         aOutput.WriteLine("end;");
         aOutput.WriteLine();
@@ -1142,25 +1141,25 @@ public sealed class TypeGenerator : GeneratorBase
         }
 
         var xConstructor = (ConstructorInfo)xMethodBase;
-        var xParams0 = xConstructor.GetParameters();
+        var xCtorParams = xConstructor.GetParameters();
         aOutput.Write("constructor " + mDelphiTypeName + "." + xMethodPair.Key);
         aOutput.Write(DelphiMethod.MethodParamsDecl("", xConstructor.GetParameters()));
         aOutput.WriteLine(";");
         aOutput.WriteLine("begin");
         // Constructors pass the full .NET type name and the parameter hash, so the bridge can pick
         // the matching overload.
-        aOutput.Write("  CTCreateObject('" + mType.FullName + "', " + ParamsHashCode(xParams0) + ", [");
-        if (xParams0.Length > 0)
+        aOutput.Write("  CTCreateObject('" + mType.FullName + "', " + ParamsHashCode(xCtorParams) + ", [");
+        if (xCtorParams.Length > 0)
         {
-          for (int i = 0; i < xParams0.Length; i++)
+          for (int i = 0; i < xCtorParams.Length; i++)
           {
-            aOutput.Write(DelphiMethod.GetParamName(xParams0[i].Name, i));
-            if (i < xParams0.Length - 1)
+            aOutput.Write(DelphiMethod.GetParamName(xCtorParams[i].Name, i));
+            if (i < xCtorParams.Length - 1)
               aOutput.Write(", ");
           }
         }
         aOutput.Write("], ");
-        aOutput.Write(GetParamTypes(xParams0));
+        aOutput.Write(GetParamTypes(xCtorParams));
         aOutput.WriteLine(");");
         aOutput.WriteLine("end;");
         aOutput.WriteLine();
