@@ -37,8 +37,8 @@ namespace WelbeRen
         private ColumnHeader colMethodsParams;
         private ColumnHeader colMethodSkipReason;
         private ListView lstvEvents;
-        private ColumnHeader columnHeader5;
-        private ColumnHeader columnHeader6;
+        private ColumnHeader colEventsName;
+        private ColumnHeader colEventsSkipReason;
 
         /// <summary>
         /// Required designer variable.
@@ -61,19 +61,19 @@ namespace WelbeRen
             TypeGenerator myTG = new TypeGenerator(aType);
 
             //------------------------------------------------------------
-            foreach (TypeGenerator.CTPropInfo aCTMethodInfo in myTG.Props.All())
+            foreach (TypeGenerator.CTPropInfo aCTPropInfo in myTG.Props.All())
                 {
                 // Cell order must match the column order set in InitializeComponent: name, type,
                 // skip reason.
                 var myLVI = this.lstvProps.Items.Add(new ListViewItem(
                       new string[] {
-                          aCTMethodInfo.Name,
-                          aCTMethodInfo.PropInfo.PropertyType.ToString(),
-                          aCTMethodInfo.SkipReason,
+                          aCTPropInfo.Name,
+                          aCTPropInfo.PropInfo.PropertyType.ToString(),
+                          aCTPropInfo.SkipReason,
                           }));
                 // A null SkipReason means the generator keeps the member; any non-null text, even
                 // empty, marks the row red.
-                if (aCTMethodInfo.SkipReason != null)
+                if (aCTPropInfo.SkipReason != null)
                     myLVI.ForeColor = Color.Red;
                 }
 
@@ -82,15 +82,15 @@ namespace WelbeRen
             foreach (var myKeyValPair in myTG.Fields)
                 {
                 var fieldName = myKeyValPair.Key;
-                var aMCTFieldInfoMI = myKeyValPair.Value;
+                var aCTFieldInfo = myKeyValPair.Value;
                 //
                 var myLVI = this.lstvFields.Items.Add(new ListViewItem(
                       new string[] {
                           fieldName,
-                          aMCTFieldInfoMI.FieldInfo.FieldType.ToString(),
-                          aMCTFieldInfoMI.SkipReason,
+                          aCTFieldInfo.FieldInfo.FieldType.ToString(),
+                          aCTFieldInfo.SkipReason,
                           }));
-                if (aMCTFieldInfoMI.SkipReason != null)
+                if (aCTFieldInfo.SkipReason != null)
                     myLVI.ForeColor = Color.Red;
                 }
             this.lstvFields.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
@@ -128,8 +128,8 @@ namespace WelbeRen
                         }
                     //
                     StringBuilder mySB = new StringBuilder();
-                    foreach (var set in aMB.GetParameters())
-                        mySB.Append(", " + set.ParameterType.ToString() + " " + set.Name);
+                    foreach (var aParam in aMB.GetParameters())
+                        mySB.Append(", " + aParam.ParameterType.ToString() + " " + aParam.Name);
                     // Every parameter was appended with a leading ", ", so the first two
                     // characters are cut; for (int a, string b) this gives "System.Int32 a,
                     // System.String b". With no parameters the builder stays empty and the column
@@ -189,8 +189,8 @@ namespace WelbeRen
             this.colMethodSkipReason = new System.Windows.Forms.ColumnHeader();
             this.tabEvents = new System.Windows.Forms.TabPage();
             this.lstvEvents = new System.Windows.Forms.ListView();
-            this.columnHeader5 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader6 = new System.Windows.Forms.ColumnHeader();
+            this.colEventsName = new System.Windows.Forms.ColumnHeader();
+            this.colEventsSkipReason = new System.Windows.Forms.ColumnHeader();
             this.colPropsType = new System.Windows.Forms.ColumnHeader();
             this.colFieldsType = new System.Windows.Forms.ColumnHeader();
             this.panel1.SuspendLayout();
@@ -363,8 +363,8 @@ namespace WelbeRen
             // lstvEvents
             // 
             this.lstvEvents.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.columnHeader5,
-            this.columnHeader6});
+            this.colEventsName,
+            this.colEventsSkipReason});
             this.lstvEvents.Dock = System.Windows.Forms.DockStyle.Fill;
             this.lstvEvents.HideSelection = false;
             this.lstvEvents.Location = new System.Drawing.Point(0, 0);
@@ -374,15 +374,15 @@ namespace WelbeRen
             this.lstvEvents.UseCompatibleStateImageBehavior = false;
             this.lstvEvents.View = System.Windows.Forms.View.Details;
             // 
-            // columnHeader5
+            // colEventsName
             // 
-            this.columnHeader5.Text = "Name";
-            this.columnHeader5.Width = 241;
+            this.colEventsName.Text = "Name";
+            this.colEventsName.Width = 241;
             // 
-            // columnHeader6
+            // colEventsSkipReason
             // 
-            this.columnHeader6.Text = "Skip Reason";
-            this.columnHeader6.Width = 200;
+            this.colEventsSkipReason.Text = "Skip Reason";
+            this.colEventsSkipReason.Width = 200;
             // 
             // colPropsType
             // 
