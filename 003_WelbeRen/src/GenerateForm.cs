@@ -71,7 +71,7 @@ namespace WelbeRen
         // generator slot for the next run.
         using (var lMaster = new GeneratorMaster(new ConfigurationFile( mProject, true ), Path.GetDirectoryName( mProject )))
         {
-          lMaster.OnMessage += xGenerator_OnMessage;
+          lMaster.OnMessage += GeneratorMaster_OnMessage;
           lMaster.Generate();
         }
       }
@@ -86,7 +86,7 @@ namespace WelbeRen
     }
 
     // ========================================================================
-    private void xGenerator_OnMessage( string aMsg )
+    private void GeneratorMaster_OnMessage( string aMsg )
     {
       Log( aMsg );
     }

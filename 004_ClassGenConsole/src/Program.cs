@@ -33,7 +33,7 @@ namespace ClassGenConsole
                 var xConfig = new ConfigurationFile(xPathName, true);
                 using (var xMaster = new GeneratorMaster(xConfig, null))
                 {
-                    xMaster.OnMessage += GeneratorBase_OnMessage;
+                    xMaster.OnMessage += GeneratorMaster_OnMessage;
                     xMaster.Generate();
                 }
 
@@ -68,7 +68,7 @@ namespace ClassGenConsole
             File.AppendAllText(mLogPathName, aMsg + "\r\n");
         }
 
-        private static void GeneratorBase_OnMessage(string aMsg)
+        private static void GeneratorMaster_OnMessage(string aMsg)
         {
             Log(aMsg);
         }

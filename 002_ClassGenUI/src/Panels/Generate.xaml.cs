@@ -59,7 +59,7 @@ namespace ClassGenUI.Panels {
     }
 
 
-    void GeneratorBase_OnMessage(string aMsg) {
+    void GeneratorMaster_OnMessage(string aMsg) {
       // OnMessage is raised on the worker thread, so the list box update is marshalled to the UI
       // thread and waits for it to finish.
       mGeneratePanel.Dispatcher.Invoke(
@@ -79,7 +79,7 @@ namespace ClassGenUI.Panels {
       var lWorker = new BackgroundWorker();
       lWorker.DoWork += (aSender, aArgs) => {
         using (var lGen = new GeneratorMaster(App.Config, null)) {
-          lGen.OnMessage += GeneratorBase_OnMessage;
+          lGen.OnMessage += GeneratorMaster_OnMessage;
           lGen.Generate();
           // Sent through the generator so the blank line and "Completed" pass through the same
           // UI-thread path.
