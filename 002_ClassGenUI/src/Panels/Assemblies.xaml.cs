@@ -32,15 +32,15 @@ namespace ClassGenUI.Panels {
     }
 
 
-    public Assemblies(AsmTypes xAsmTypes) {
+    public Assemblies(AsmTypes aAsmTypes) {
       InitializeComponent();
-      mAsmTypes = xAsmTypes;
+      mAsmTypes = aAsmTypes;
 
-      sitmDescr.Content = xAsmTypes.ToString();
+      sitmDescr.Content = aAsmTypes.ToString();
       // Column order follows creation order, so Types comes first and Type appears only for All.
       dgrdAsms.AddTextColumn("Types").CenterText();
 
-      switch (xAsmTypes) {
+      switch (aAsmTypes) {
       case AsmTypes.All:
         mWhere = q => true;
         dgrdAsms.AddTextColumn("Type");

@@ -203,9 +203,9 @@ namespace ClassGenUI.Panels {
 
       var xItem = dgrdTypes.SelectedItem as Item;
       if (xItem != null) {
-        var the = xItem.Type;
-        tblkFullName.Text = the.FullName;
-        if (the.BaseType != null) tblkBaseType.Text = the.BaseType.FullName;
+        var xType = xItem.Type;
+        tblkFullName.Text = xType.FullName;
+        if (xType.BaseType != null) tblkBaseType.Text = xType.BaseType.FullName;
       }
     }
 
