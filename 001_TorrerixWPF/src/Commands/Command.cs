@@ -118,10 +118,10 @@ namespace Torrerix.WPF.Commands
         /// </summary>
         private static TDelegate GetDelegate<TDelegate>(string aMethodName)
         {
-            MethodInfo jXM = typeof(TDelegate).GetGenericArguments()[0].GetMethod(aMethodName, BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Static);
-            if (jXM == null)
+            MethodInfo xMethod = typeof(TDelegate).GetGenericArguments()[0].GetMethod(aMethodName, BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Static);
+            if (xMethod == null)
                 return default(TDelegate);
-            return (TDelegate)((object)(Delegate.CreateDelegate(typeof(TDelegate), jXM)));
+            return (TDelegate)(object)Delegate.CreateDelegate(typeof(TDelegate), xMethod);
         }
         #endregion
 
@@ -181,10 +181,10 @@ namespace Torrerix.WPF.Commands
         {
             // Writes the private field behind RoutedCommand.Name, which has no public setter;
             // throws if the framework no longer has that field.
-            FieldInfo xMtm = typeof(RoutedCommand).GetField("_name", BindingFlags.Instance | BindingFlags.GetField | BindingFlags.NonPublic);
-            if (xMtm == null)
+            FieldInfo xNameField = typeof(RoutedCommand).GetField("_name", BindingFlags.Instance | BindingFlags.GetField | BindingFlags.NonPublic);
+            if (xNameField == null)
                 throw new Exception("Cannot find RoutedCommand._name");
-            xMtm.SetValue(this, aName);
+            xNameField.SetValue(this, aName);
             // An image already set explicitly is kept; otherwise the default path uses the owner
             // type name and turns underscores into folders, e.g. field "File_Open" on "MainWindow"
             // gives "Images/Commands/MainWindow/File/Open.png".
@@ -198,7 +198,7 @@ namespace Torrerix.WPF.Commands
         //Executes only if allowed (returns true-> allowed/executed, false-> NOT allowed)-------------------------
         public bool DoExecute(IInputElement aParam)
         {
-            return this.DoExecute((Object)aParam, aParam);
+            return this.DoExecute(aParam, aParam);
         }
         /// <summary>
         /// Returns whether CanExecute allowed the call; Execute is skipped when it did not.
