@@ -85,7 +85,7 @@ namespace CrossTalkRight
         aHandler,
         typeof(EventHandlerDelegate));
 
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -99,9 +99,9 @@ namespace CrossTalkRight
       }
       catch
       {
-        return -1;
+        return Result.GenericException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -115,9 +115,9 @@ namespace CrossTalkRight
       }
       catch
       {
-        return -1;
+        return Result.GenericException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -136,9 +136,9 @@ namespace CrossTalkRight
       }
       catch (Exception)
       {
-        return -1;
+        return Result.GenericException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -285,9 +285,9 @@ namespace CrossTalkRight
       catch (Exception e)
       {
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -302,11 +302,11 @@ namespace CrossTalkRight
           mNetToDelphi.Remove(wObj);
         }
 
-        return 0;
+        return Result.Ok;
       }
       catch
       {
-        return -1;
+        return Result.GenericException;
       }
 
     }
@@ -366,13 +366,13 @@ namespace CrossTalkRight
           }
         }
 
-        return 0;
+        return Result.Ok;
       }
       catch(Exception e)
       {
         rDelphiObjID=0;
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
     }
 
@@ -393,9 +393,9 @@ namespace CrossTalkRight
       catch (Exception e)
       {
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -441,11 +441,11 @@ namespace CrossTalkRight
         else
         {
           MethodInfo[] wMethods = wType.GetMethods();
-          foreach (MethodInfo wMethod2 in wMethods)
+          foreach (MethodInfo wCandidate in wMethods)
           {
-            if (wMethod2.Name == aMethodName)
+            if (wCandidate.Name == aMethodName)
             {
-              ParameterInfo[] wMethodParams = wMethod2.GetParameters();
+              ParameterInfo[] wMethodParams = wCandidate.GetParameters();
               int wMethodHash = ParamsHashCode(wMethodParams);
               if (aMethodID == wMethodHash)
               {
@@ -453,7 +453,7 @@ namespace CrossTalkRight
                   if (wMethodParams[i].ParameterType.IsEnum)
                     aParams[i] = Enum.ToObject(wMethodParams[i].ParameterType, aParams[i]);
 
-                wMethod = wMethod2;
+                wMethod = wCandidate;
                 break;
               }
             }
@@ -482,9 +482,9 @@ namespace CrossTalkRight
         {
           LogException(aThreadID, e);
         }
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -578,7 +578,7 @@ namespace CrossTalkRight
         if (aField)
         {
           FieldInfo wField = wType.GetField(aPropName);
-          if (wField == null) return -1;
+          if (wField == null) return Result.GenericException;
           Type wFieldType = wField.FieldType;
           if (wFieldType.IsEnum) wVal = Enum.ToObject(wFieldType, wVal);
           wField.SetValue(wObj, wVal);
@@ -586,7 +586,7 @@ namespace CrossTalkRight
         else
         {
           PropertyInfo wProp = wType.GetProperty(aPropName);
-          if (wProp == null) return -1;
+          if (wProp == null) return Result.GenericException;
           Type wPropType = wProp.PropertyType;
           if (wPropType.IsEnum) wVal = Enum.ToObject(wPropType, wVal);
           wProp.SetValue(wObj, wVal, aParams);
@@ -595,9 +595,9 @@ namespace CrossTalkRight
       catch (Exception e)
       {
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
 
     public int ValueGet(UInt32 aThreadID, UInt32 aObjID, string aClassName, string aPropName, object[] aParams, ref ulong rValue, bool aField)
@@ -625,13 +625,13 @@ namespace CrossTalkRight
         if (aField)
         {
           FieldInfo wField = wType.GetField(aPropName);
-          if (wField == null) return -1;
+          if (wField == null) return Result.GenericException;
           wVal = wField.GetValue(wObj);
         }
         else
         {
           PropertyInfo wProp = wType.GetProperty(aPropName);
-          if (wProp == null) return -1;
+          if (wProp == null) return Result.GenericException;
           wVal = wProp.GetValue(wObj, aParams);
         }
 
@@ -640,9 +640,9 @@ namespace CrossTalkRight
       catch (Exception e)
       {
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
 
 
@@ -663,8 +663,6 @@ namespace CrossTalkRight
     public static unsafe void HandleEvent(Object[] aParams, UInt32 aObjID, int aEventIdx)
     {
       uint wObjCallID;
-      
-      bool wTaken = false;
 
       //this lock is used to prevent a race condition when the managed event is fired.
       //mEventParams is a managed varialbe -> it resides on the manged heap
@@ -674,18 +672,11 @@ namespace CrossTalkRight
       //doesn't know that this is a live address on the managed heap.
       //The garbage collect could potentially move the objects around
       //which escalated into the crash ... 
-      Dictionary<UInt32, Object[]> wEPTemp= mEventParams;
-      try
+      lock (mEventParams)
       {
-        Monitor.Enter(wEPTemp, ref wTaken);
-
         wObjCallID = mEventCallID;
         mEventCallID++;
         mEventParams.Add(wObjCallID, aParams);
-      }
-      finally
-      {
-        if (wTaken) Monitor.Exit(wEPTemp);
       }
 
 
@@ -708,7 +699,7 @@ namespace CrossTalkRight
         else if (wType == typeof(ulong))  wParams[i] = (UInt64)((ulong)aParams[i]);
         else if (wType == typeof(byte))  wParams[i] = (UInt64)((byte)aParams[i]);
         else if (wType == typeof(sbyte)) wParams[i] = (UInt64)((sbyte)aParams[i]);
-        else if (wType == typeof(bool)) { bool bvar = (bool)aParams[i]; wParams[i] = (UInt64)(bvar ? 1 : 0);}
+        else if (wType == typeof(bool)) wParams[i] = (UInt64)((bool)aParams[i] ? 1 : 0);
         else if (wType != null)
         {
           int wCurrentThreadID = AppDomain.GetCurrentThreadId();
@@ -794,9 +785,9 @@ namespace CrossTalkRight
       catch (Exception e)
       {
         LogException(aThreadID, e);
-        return -3;
+        return Result.NETException;
       }
-      return 0;
+      return Result.Ok;
     }
   }
   #endregion
